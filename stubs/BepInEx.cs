@@ -8,9 +8,9 @@ namespace BepInEx
 	[AttributeUsage(AttributeTargets.Class)]
 	public class BepInPlugin : Attribute
 	{
-		public BepInPlugin(string GUID, string Name, string Version)
+		public BepInPlugin(string guid, string name, string version)
 		{
-			this.Name = Name;
+			Name = name;
 		}
 
 		public string Name { get; }

@@ -13,7 +13,7 @@ namespace UnityEngine
 		public string name;
 
 		// The engine calls a new component's or asset's Awake, private or public, as it is made.
-		internal static T Awake<T>(T created)
+		internal static T CallAwake<T>(T created)
 		{
 			created.GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(created, BindingFlags.DoNotWrapExceptions, null, null, null);
 			return created;
@@ -59,7 +59,7 @@ namespace UnityEngine
 		{
 			T component = new T { gameObject = this };
 			components.Add(component);
-			return Awake(component);
+			return CallAwake(component);
 		}
 
 		public T GetComponent<T>()
@@ -78,7 +78,7 @@ namespace UnityEngine
 	{
 		public static T CreateInstance<T>() where T : ScriptableObject, new()
 		{
-			return Awake(new T());
+			return CallAwake(new T());
 		}
 	}
 
