@@ -23,15 +23,17 @@ public static class Program
 			part.transform.SetParent(model.transform);
 			part.AddComponent<Renderer>();
 		}
+		Dictionary<string, string> ownStrings = new Dictionary<string, string> { ["COMMANDO_BODY_NAME"] = "Commando" };
 		model.AddComponent<ModelSkinController>().skins = Array.ConvertAll(skinNames, skinName =>
 		{
 			SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
 			skin.name = skinName;
 			skin.nameToken = "COMMANDO_SKIN_" + skinName.ToUpperInvariant() + "_NAME";
+			ownStrings[skin.nameToken] = skinName;
 			return skin;
 		});
 		BodyCatalog.SetBodyPrefabs(new[] { body });
-		return new Language(new Dictionary<string, string> { ["COMMANDO_BODY_NAME"] = "Commando", ["COMMANDO_SKIN_DEFAULT_NAME"] = "Default", ["COMMANDO_SKIN_ALT_NAME"] = "Alt" });
+		return new Language(ownStrings);
 	}
 
 	// The loader's side: the plugin is added to a GameObject, so that its Awake runs.
