@@ -140,7 +140,6 @@ namespace UnityEngine.Rendering
 {
 	public enum ShadowCastingMode
 	{
-		Off,
 		On
 	}
 }
