@@ -58,10 +58,10 @@ namespace ShadowCommandoSkin
 		// Replace shaders
 		private static void ReplaceShaders()
 		{
-			// Actual skins
-			materialsWithRoRShader.Add(LoadMaterialWithReplacedShader("Assets/Resources/marShadow.mat", "Hopoo Games/Deferred/Standard"));
 			// The three materials are loaded once at startup. The list keeps a reference to each
 			// modified material.
+			// Actual skins
+			materialsWithRoRShader.Add(LoadMaterialWithReplacedShader("Assets/Resources/marShadow.mat", "Hopoo Games/Deferred/Standard"));
 			materialsWithRoRShader.Add(LoadMaterialWithReplacedShader("Assets/Resources/marShadowAndroidY.mat", "Hopoo Games/Deferred/Standard"));
 			materialsWithRoRShader.Add(LoadMaterialWithReplacedShader("Assets/Resources/marShadowAndroidG.mat", "Hopoo Games/Deferred/Standard"));
 		}
